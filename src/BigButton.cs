@@ -122,4 +122,52 @@ namespace QuaraLor
                 TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         }
     }
+
+    /// <summary>
+    /// Button sized to its text once, in the constructor: accent-filled when primary, outlined
+    /// otherwise.
+    /// </summary>
+    internal sealed class TextButton : FlatControl
+    {
+        private readonly bool _primary;
+
+        public event EventHandler Click;
+
+        public TextButton(string text, bool primary)
+        {
+            _primary = primary;
+            Text = text;
+            Font = primary ? Ui.BodyBold : Ui.Body;
+            Cursor = Cursors.Hand;
+            Size tw = TextRenderer.MeasureText(text, Font);
+            Size = new Size(tw.Width + Ui.S(32), tw.Height + Ui.S(18));
+        }
+
+        protected override void OnEnabledChanged(EventArgs e) { Invalidate(); base.OnEnabledChanged(e); }
+
+        protected override void OnMouseUp(MouseEventArgs e)
+        {
+            bool go = Pressed && ClientRectangle.Contains(e.Location) && e.Button == MouseButtons.Left && Enabled;
+            base.OnMouseUp(e);
+            if (go && Click != null) Click(this, EventArgs.Empty);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            var g = e.Graphics;
+            g.Clear(ParentBack);
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            Color fill, fore;
+            if (!Enabled) { fill = Theme.Track; fore = Theme.Muted; }
+            else if (_primary) { fill = Pressed ? Theme.AccentPressed : Hot ? Theme.AccentHover : Theme.Accent; fore = Theme.OnAccent; }
+            else { fill = Hot ? Theme.Hover : ParentBack; fore = Theme.Text; }
+            using (var p = Ui.Rounded(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), Ui.S(8)))
+            {
+                using (var b = new SolidBrush(fill)) g.FillPath(b, p);
+                if (!_primary) using (var pen = new Pen(Hot && Enabled ? Theme.Muted : Theme.Line)) g.DrawPath(pen, p);
+            }
+            TextRenderer.DrawText(g, Text, Font, ClientRectangle, fore,
+                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+        }
+    }
 }
