@@ -29,6 +29,7 @@ namespace QuaraLor
         internal readonly OutputSettings Audio = new OutputSettings();
         internal readonly VideoSettings Video = new VideoSettings();
         internal readonly FileList List = new FileList { Dock = DockStyle.Fill };
+        internal readonly ContextMenuStrip RowMenu = new ContextMenuStrip { Renderer = new ThemedMenuRenderer(), ShowImageMargin = false, Font = Ui.Body };
 
         private readonly Panel _top = new Panel { Dock = DockStyle.Top };
         private readonly Panel _side = new Panel { Dock = DockStyle.Right };
@@ -43,7 +44,6 @@ namespace QuaraLor
         private readonly Note _outNote = new Note(Ui.Small);
         private readonly ToolButton _change = new ToolButton("\uE8B7", "Cambiar…");
         private readonly BigButton _go = new BigButton { Glyph = "\uE768" };
-        private readonly ContextMenuStrip _menu = new ContextMenuStrip { Renderer = new ThemedMenuRenderer(), ShowImageMargin = false, Font = Ui.Body };
 
         private string _outDir;
 
@@ -368,11 +368,11 @@ namespace QuaraLor
 
         private void ShowMenu(AudioItem it, Point at)
         {
-            _menu.Items.Clear();
-            if (!Mode.Video) _menu.Items.Add(it.Previewing ? "Parar" : "Escuchar", null, delegate { TogglePreview(it); });
-            if (it.State == ItemState.Done) _menu.Items.Add("Abrir carpeta", null, delegate { OpenResult(it); });
-            if (!_running) _menu.Items.Add("Quitar de la lista", null, delegate { Remove(it); });
-            if (_menu.Items.Count > 0) _menu.Show(List, at);
+            RowMenu.Items.Clear();
+            if (!Mode.Video) RowMenu.Items.Add(it.Previewing ? "Parar" : "Escuchar", null, delegate { TogglePreview(it); });
+            if (it.State == ItemState.Done) RowMenu.Items.Add("Abrir carpeta", null, delegate { OpenResult(it); });
+            if (!_running) RowMenu.Items.Add("Quitar de la lista", null, delegate { Remove(it); });
+            if (RowMenu.Items.Count > 0) RowMenu.Show(List, at);
         }
 
         /// <summary>
@@ -382,7 +382,8 @@ namespace QuaraLor
         {
             bool same = it == _previewItem;
             StopPreview();
-            if (same || it.State == ItemState.Probing) return;
+            // The list draws probing rows, and failed rows without audio, as not playable.
+            if (same || it.State == ItemState.Probing || it.State == ItemState.Error && it.Codec == null) return;
             var tool = new Tool();
             _previewTool = tool;
             _previewItem = it;

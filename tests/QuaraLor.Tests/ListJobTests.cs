@@ -1,5 +1,10 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using QuaraLor;
 using Xunit;
 
@@ -79,6 +84,49 @@ namespace QuaraLor.Tests
                 f.TogglePreview(it);
                 Assert.False(it.Previewing);
                 Assert.False(File.Exists(preview));
+            }
+        }
+    
+
+        [Fact]
+        public void Opening_a_converted_row_asks_explorer_to_show_its_output()
+        {
+            string dir = Media.Dir(), asked = Path.Combine(dir, "asked.txt");
+            string explorer = Path.Combine(dir, "explorer.exe");
+            File.WriteAllText(explorer, "#!/bin/sh\necho \"$@\" >> '" + asked + "'\n");
+            Process.Start("chmod", "+x " + explorer).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
+            try
+            {
+                using (MainForm f = Media.Window(dir))
+                {
+                    var it = new AudioItem { Path = Path.Combine(dir, "a.wav"), State = ItemState.Ready, OutputPath = Path.Combine(dir, "out", "a.mp3") };
+                    f.OpenResult(it);
+                    it.State = ItemState.Done;
+                    f.OpenResult(it);
+                    Media.Pump(() => File.Exists(asked) && new FileInfo(asked).Length > 0);
+                    Thread.Sleep(300);
+                    Assert.Equal(new[] { "/select," + it.OutputPath }, File.ReadAllLines(asked));
+                }
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
+        }
+
+        [Fact]
+        public void The_row_menu_offers_what_the_row_allows_and_does_it()
+        {
+            string dir = Media.Dir();
+            using (MainForm f = Media.Window(dir))
+            {
+                f.AddPaths(new[] { Media.Tone(Path.Combine(dir, "a.wav")) });
+                Media.Settle(f);
+                AudioItem it = f.List.Items[0];
+                f.List.GetType().GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(f.List, new object[] { new MouseEventArgs(MouseButtons.Right, 1, 200, 10, 0) });
+                Assert.Equal(new[] { "Escuchar", "Quitar de la lista" }, f.RowMenu.Items.Cast<ToolStripItem>().Select(i => i.Text));
+                f.RowMenu.Items[1].PerformClick();
+                Assert.Empty(f.List.Items);
             }
         }
     }
