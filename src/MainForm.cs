@@ -39,12 +39,12 @@ namespace QuaraLor
         private readonly Dropdown _bitrate = new Dropdown();
         private readonly Segmented _bits = new Segmented("16 bits", "24 bits");
         private readonly Segmented _start = new Segmented("0", "1");
-        private readonly Note _startHeader = new Note(Ui.Small) { Upper = true };
         private readonly Note _outHeader = new Note(Ui.Small) { Upper = true };
         private readonly Note _outNote = new Note(Ui.Small);
         private readonly ToolButton _change = new ToolButton("\uE8B7", "Cambiar…");
         private readonly BigButton _go = new BigButton { Glyph = "\uE768" };
 
+        private Note _startHeader;
         private string _outDir;
 
         private readonly object _lock = new object();
@@ -234,9 +234,7 @@ namespace QuaraLor
             wav.Changed += () => Video.Wav = wav.Checked;
             y = Place(_videoBox, wav, y, 18);
 
-            _startHeader.SetText("Primer número");
-            _startHeader.Height = Ui.Small.Height;
-            y = Place(_videoBox, _startHeader, y, 6);
+            _startHeader = Header(_videoBox, "Primer número", ref y);
             _start.Index = Video.Start;
             _start.Changed += i => Video.Start = i;
             y = Place(_videoBox, _start, y, 18);
@@ -470,11 +468,11 @@ namespace QuaraLor
 
             // Every existing destination is answered before anything runs.
             var skipped = new List<AudioItem>();
-            int left = queue.Count(it => Exists(dsts[it], it, video));
+            List<AudioItem> conflicts = queue.Where(it => Exists(dsts[it], it, video)).ToList();
+            int left = conflicts.Count;
             ConflictChoice? all = null;
-            foreach (AudioItem it in queue)
+            foreach (AudioItem it in conflicts)
             {
-                if (!Exists(dsts[it], it, video)) continue;
                 left--;
                 ConflictChoice c;
                 if (all.HasValue) c = all.Value;
