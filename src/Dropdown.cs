@@ -33,6 +33,13 @@ namespace QuaraLor
             };
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            // The menu is not a child control, so it is not disposed with the dropdown.
+            if (disposing) _menu.Dispose();
+            base.Dispose(disposing);
+        }
+
         public void SetItems(IEnumerable<string> items, int index = 0)
         {
             _items.Clear();

@@ -56,6 +56,7 @@ namespace QuaraLor
         {
             Theme.Changed -= Invalidate;
             _anim.Dispose();
+            _tip.Dispose();
             base.Dispose(disposing);
         }
 

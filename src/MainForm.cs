@@ -131,7 +131,7 @@ namespace QuaraLor
         protected override void Dispose(bool disposing)
         {
             Theme.Changed -= ApplyTheme;
-            if (disposing) _previewTimer.Dispose();
+            if (disposing) { _previewTimer.Dispose(); RowMenu.Dispose(); }
             base.Dispose(disposing);
         }
 

@@ -55,11 +55,13 @@ namespace QuaraLor {
 					// fill memory. Later lines are dropped.
 					lock (errSb) { if (errSb.Length < 200_000) errSb.AppendLine(e.Data); }
 				};
-				// The process is published before the kill check, so a Kill arriving from another
-				// thread either sees it or has already set the flag.
+				// The process is published before the kill check, and the flag is checked again once
+				// it has started, so a Kill arriving from another thread before Start, which finds no
+				// process to end, still ends it.
 				_p = p;
 				if (_killed) { stdout = stderr = ""; return -1; }
 				p.Start();
+				if (_killed) Kill();
 				// Lowering priority can fail if the process has already exited. That is ignored
 				// because it only affects responsiveness.
 				try { p.PriorityClass = ProcessPriorityClass.BelowNormal; } catch { }
