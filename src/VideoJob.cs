@@ -58,7 +58,7 @@ namespace QuaraLor
             return f;
         }
 
-        private static int Mbps(AudioItem it, VideoSettings s)
+        private static int Kbps(AudioItem it, VideoSettings s)
         {
             int h = s.Height > 0 && it.Height > s.Height ? s.Height : it.Height;
             // Width follows the scaled height. For example, 1920x1080 scaled to 720 gives 1280.
@@ -116,7 +116,7 @@ namespace QuaraLor
                         break;
                     case VFormat.Mp4:
                         a.AddRange(new[] { "-map", "0:a:0?", "-c:v", "h264_mf", "-b:v",
-                            Mbps(_it, _s).ToString() + "k", "-pix_fmt", "nv12",
+                            Kbps(_it, _s).ToString() + "k", "-pix_fmt", "nv12",
                             "-c:a", "aac", "-b:a", "192k", "-movflags", "+faststart", "-f", "mp4", tmp });
                         break;
                     default:
@@ -134,8 +134,8 @@ namespace QuaraLor
                 // When a WAV pass follows, the video pass fills 0..0.9 of the bar. The WAV pass
                 // reports nothing until it sets 1.
                 double share = wav ? 0.9 : 1;
-                string output, err;
-                int code = _tool.Run(Engine.FFmpeg, a, out output, out err, p => ReportTime(p, _it.Duration,
+                string err;
+                int code = _tool.Run(Engine.FFmpeg, a, out _, out err, p => ReportTime(p, _it.Duration,
                     v => { if (Progress != null) Progress(v * share); }));
 
                 // Checked before the exit code, so a killed run reports cancellation rather than
@@ -169,10 +169,9 @@ namespace QuaraLor
                         "-hide_banner", "-nostdin", "-nostats", "-v", "error", "-y",
                         "-i", _it.Path, "-map", "0:a:0", "-vn", "-c:a", "pcm_s16le", "-f", "wav", w,
                     };
-                    string wout, werr;
                     // A failed WAV pass does not fail the job. Its size is added only when the
                     // file exists.
-                    if (_tool.Run(Engine.FFmpeg, wa, out wout, out werr, null) == 0 && File.Exists(w))
+                    if (_tool.Run(Engine.FFmpeg, wa, out _, out _, null) == 0 && File.Exists(w))
                         OutSize += new FileInfo(w).Length;
                     if (Progress != null) Progress(1);
                 }
