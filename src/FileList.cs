@@ -381,24 +381,24 @@ namespace QuaraLor
                 using (Pen pen = new Pen(Theme.Line))
                     g.DrawLine(pen, Ui.S(62), y + RowH - 1, Width - Ui.S(14), y + RowH - 1);
 
-            Rectangle b2 = PlayRect(i);
+            Rectangle playRect = PlayRect(i);
             // Errored items stay playable only if a codec was detected. Items that are still
             // probing are not playable.
             bool playable = it.State != ItemState.Probing && (it.State != ItemState.Error || it.Codec != null);
             if (Mode.Video)
             {
-                using (GraphicsPath bg = Ui.Rounded(new RectangleF(b2.X, b2.Y + Ui.S(6f), b2.Width, b2.Height - Ui.S(12f)), Ui.S(4f)))
+                using (GraphicsPath bg = Ui.Rounded(new RectangleF(playRect.X, playRect.Y + Ui.S(6f), playRect.Width, playRect.Height - Ui.S(12f)), Ui.S(4f)))
                 using (Pen pen = new Pen(it.VCodec != null ? Theme.Track : Theme.Line, Ui.S(1.5f)))
                     g.DrawPath(pen, bg);
-                Rectangle tr = b2; tr.Offset(Ui.S(1), 0);
+                Rectangle tr = playRect; tr.Offset(Ui.S(1), 0);
                 TextRenderer.DrawText(g, "\uE768", Ui.IconsSmall, tr, it.VCodec != null ? Theme.Muted : Theme.Line,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
             else if (it.Previewing || (hover && _hoverPart == 1 && playable))
             {
                 using (SolidBrush bg = new SolidBrush(_hoverPart == 1 && hover ? Theme.AccentHover : Theme.Accent))
-                    g.FillEllipse(bg, b2);
-                Rectangle r = b2;
+                    g.FillEllipse(bg, playRect);
+                Rectangle r = playRect;
                 if (!it.Previewing) r.Offset(Ui.S(1), 0);
                 TextRenderer.DrawText(g, it.Previewing ? "\uE71A" : "\uE768", Ui.Icons, r, Theme.OnAccent,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
@@ -406,8 +406,8 @@ namespace QuaraLor
             else
             {
                 using (Pen pen = new Pen(playable ? Theme.Track : Theme.Line, Ui.S(1.5f)))
-                    g.DrawEllipse(pen, b2);
-                Rectangle r = b2; r.Offset(Ui.S(1), 0);
+                    g.DrawEllipse(pen, playRect);
+                Rectangle r = playRect; r.Offset(Ui.S(1), 0);
                 TextRenderer.DrawText(g, "\uE768", Ui.IconsSmall, r, playable ? Theme.Muted : Theme.Line,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
@@ -483,7 +483,7 @@ namespace QuaraLor
                         float seg = barW * 0.3f;
                         // The cycle lasts 50 ticks, 2 s at 40 ms. The cosine eases the segment
                         // back and forth between the two ends of the bar.
-                        float ph = (((_phase % 50) / 50f));
+                        float ph = (_phase % 50) / 50f;
                         float x = bar.X + (barW - seg) * (0.5f - 0.5f * (float)Math.Cos(ph * Math.PI * 2));
                         using (GraphicsPath p = Ui.Rounded(new RectangleF(x, bar.Y, seg, barH), barH / 2f))
                         using (SolidBrush b = new SolidBrush(Theme.Accent))
